@@ -137,7 +137,7 @@ namespace Cymevex.Plugins.Optimizely
             if (!_cymevexSettings.AllowedTypes.Contains(ext))
             {
                 Logger.Debug(
-                    $"CymeVex integration: Skipping synchronization of item due to type not being valid image type. Valid types {_cymevexSettings.PreferredDownloadWidth}");
+                    $"CymeVex integration: Skipping synchronization of item due to type not being valid image type. Valid types {_cymevexSettings.AllowedTypes}");
                 return null;
             }
 

@@ -83,6 +83,7 @@ namespace EPiServer
             {
                 if (ContentReference.IsNullOrEmpty(content.ContentLink))
                     content.ContentLink = new ContentReference(++_lastId);
+                ((ContentData)content).Saved = DateTime.Now;
                 _items[content.ContentLink.ID] = content;
                 return content.ContentLink;
             }
@@ -149,6 +150,9 @@ namespace EPiServer.Core
         public Guid ContentGuid { get; set; } = Guid.NewGuid();
 
         public int ContentTypeID { get; set; }
+
+        /// <summary>When the content was last saved.</summary>
+        public DateTime Saved { get; set; }
 
         public PropertyDataCollection Property => _property ??= new PropertyDataCollection(this);
 

@@ -1,11 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Cymevex.Tenant;
 using Cymevex.Plugins.Optimizely;
 using Cymevex.Plugins.Optimizely.Interfaces;
 using EPiServer.Core;
 using EPiServer.ServiceLocation;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using SkiaSharp;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -52,6 +58,30 @@ namespace Cymevex.Plugins.Optimizely.Tests
             site?.Invoke(services);
             services.AddCymevexPlugin();
             return services.BuildServiceProvider().InitializeCms();
+        }
+    
+        /// <summary>The tenant stand-in on 127.0.0.1 with a free port, serving a new folder.</summary>
+        public static async Task<WebApplication> StartTenant(string folder)
+        {
+            var tenant = TenantServer.Create(new[]
+            {
+                "--urls", "http://127.0.0.1:0", "--folder", folder, "--ServerClientId", "server", "--ServerClientSecret", "secret",
+                "--Logging:LogLevel:Default", "Warning"
+            });
+            await tenant.StartAsync();
+            return tenant;
+        }
+
+        public static Dictionary<string, string> TenantSettings(WebApplication tenant, params (string Key, string Value)[] settings) =>
+            Settings(new[] { ("CymeVex:TenantUrl", tenant.Urls.Single()), ("CymeVex:ServerApi:ClientId", "server"), ("CymeVex:ServerApi:ClientSecret", "secret") }
+                .Concat(settings).ToArray());
+
+        public static string NewFolder() => Directory.CreateTempSubdirectory("cymevex").FullName;
+
+        public static byte[] Png(int width)
+        {
+            using var bitmap = new SKBitmap(width, 2);
+            return bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
         }
     }
 }
