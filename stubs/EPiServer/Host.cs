@@ -1,5 +1,6 @@
 // Stand-in of the CMS host's service location and start: AddCms registers the host services and
-// every [ServiceConfiguration] class of the site's assemblies; InitializeCms sets
+// every [ServiceConfiguration] class of the site's assemblies, and hands those assemblies to MVC
+// for their controllers; InitializeCms sets
 // ServiceLocator.Current, registers the [EditorDescriptorRegistration] descriptors and runs the
 // [InitializableModule]s, as the CMS does when a site starts.
 using System;
@@ -19,6 +20,7 @@ using EPiServer.Shell.ObjectEditing;
 using EPiServer.Shell.ObjectEditing.EditorDescriptors;
 using EPiServer.Web;
 using EPiServer.Web.Routing;
+using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 
@@ -99,7 +101,13 @@ namespace EPiServer.ServiceLocation
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static IServiceCollection AddCms(this IServiceCollection services)
         {
-            _siteTypes = SiteAssemblies(Assembly.GetCallingAssembly()).SelectMany(LoadableTypes).ToList();
+            var siteAssemblies = SiteAssemblies(Assembly.GetCallingAssembly()).ToList();
+            _siteTypes = siteAssemblies.SelectMany(LoadableTypes).ToList();
+
+            // The site's assemblies, the add-on's among them, are where MVC finds controllers.
+            var parts = new ApplicationPartManager();
+            siteAssemblies.ForEach(a => parts.ApplicationParts.Add(new AssemblyPart(a)));
+            services.AddSingleton(parts);
 
             services.AddOptions();
             services.AddHttpContextAccessor();

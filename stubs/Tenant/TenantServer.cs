@@ -2,11 +2,15 @@
 // 127.0.0.1 that serves the files of the folder given by --folder as one archive. Every answer is
 // computed from those files: the listing, each asset with its times, previews, pixel width and
 // the metadata in "<file>.metadata.json" beside it, exports, renditions through the download API
-// (202 once, then 200), and the token endpoint for the server client credentials.
+// (202 once, then 200), and a plain sign-in: the token endpoint for the server client credentials
+// (--ServerClientId/--ServerClientSecret) and an editor's authorization code with PKCE
+// (--ClientId/--ClientSecret).
 using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -21,6 +25,9 @@ namespace Cymevex.Tenant
     {
         /// <summary>Issued access tokens and when they expire (UTC).</summary>
         public ConcurrentDictionary<string, DateTime> Tokens { get; } = new ConcurrentDictionary<string, DateTime>();
+
+        /// <summary>Codes of editors' sign-ins not yet traded, with their redirect URI and PKCE challenge.</summary>
+        public ConcurrentDictionary<string, (string RedirectUri, string Challenge)> Codes { get; } = new ConcurrentDictionary<string, (string, string)>();
 
         /// <summary>Renditions being made: the file, and whether it is ready.</summary>
         public ConcurrentDictionary<string, (string Name, bool Ready)> Downloads { get; } = new ConcurrentDictionary<string, (string, bool)>();
@@ -59,13 +66,36 @@ namespace Cymevex.Tenant
                 await next();
             });
 
+            // An editor's sign-in, kept plain: no login page, the code goes straight back to redirect_uri.
+            app.MapGet("/fotoweb/oauth2/authorize", (HttpRequest request) =>
+            {
+                var query = request.Query;
+                if (query["response_type"] != "code" || query["client_id"] != app.Configuration["ClientId"] || string.IsNullOrEmpty(query["redirect_uri"]))
+                    return Results.BadRequest(new { error = "invalid_request" });
+                var code = Guid.NewGuid().ToString("N");
+                state.Codes[code] = (query["redirect_uri"], query["code_challenge"]);
+                return Results.Redirect($"{query["redirect_uri"]}?code={code}&state={Uri.EscapeDataString(query["state"].ToString())}");
+            });
+
+            // Server client credentials, or an editor's code (once, with its PKCE verifier).
             app.MapPost("/fotoweb/oauth2/token", (HttpRequest request) =>
             {
                 var form = request.Form;
-                if (form["grant_type"] != "client_credentials" || form["client_id"] != app.Configuration["ServerClientId"] ||
-                    form["client_secret"] != app.Configuration["ServerClientSecret"] || string.IsNullOrEmpty(form["client_id"]))
-                {
+                var (clientId, clientSecret) = form["grant_type"] == "authorization_code"
+                    ? (app.Configuration["ClientId"], app.Configuration["ClientSecret"])
+                    : (app.Configuration["ServerClientId"], app.Configuration["ServerClientSecret"]);
+                if (form["client_id"] != clientId || form["client_secret"] != clientSecret || string.IsNullOrEmpty(clientId))
                     return Results.Json(new { error = "invalid_client" }, statusCode: StatusCodes.Status401Unauthorized);
+                if (form["grant_type"] == "authorization_code")
+                {
+                    var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"].ToString())))
+                        .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+                    if (!state.Codes.TryRemove(form["code"].ToString(), out var issued) || issued.RedirectUri != form["redirect_uri"] || issued.Challenge != challenge)
+                        return Results.BadRequest(new { error = "invalid_grant" });
+                }
+                else if (form["grant_type"] != "client_credentials")
+                {
+                    return Results.BadRequest(new { error = "unsupported_grant_type" });
                 }
 
                 var token = Guid.NewGuid().ToString("N");
