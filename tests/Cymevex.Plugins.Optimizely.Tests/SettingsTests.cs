@@ -72,7 +72,7 @@ namespace Cymevex.Plugins.Optimizely.Tests
         {
             Site.Start(site: services =>
             {
-                services.AddSingleton<ICymeVexConfig>(new SiteConfig { SiteId = SiteDefinition.Current.Id, Settings = new OtherTenantSettings() });
+                services.AddSingleton<ICymeVexConfig>(sp => new SiteConfig { SiteId = SiteDefinition.Current.Id, Settings = new OtherTenantSettings() });
                 services.AddSingleton<ICymeVexConfig>(new SiteConfig { SiteId = Guid.NewGuid(), Settings = null });
             });
             var manager = ServiceLocator.Current.GetInstance<ICymeVexSettingsManager>();
