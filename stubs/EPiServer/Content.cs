@@ -290,13 +290,6 @@ namespace EPiServer.Framework.Blobs
     {
         private byte[] _data = Array.Empty<byte>();
 
-        public Blob(Uri id)
-        {
-            ID = id;
-        }
-
-        public Uri ID { get; }
-
         public Stream OpenRead() => new MemoryStream(_data, false);
 
         public void Write(Stream data)
@@ -315,7 +308,7 @@ namespace EPiServer.Framework.Blobs
     /// <summary>Blobs kept in memory.</summary>
     internal class BlobFactory : IBlobFactory
     {
-        public Blob CreateBlob(Uri container, string extension) => new Blob(new Uri(container, Guid.NewGuid().ToString("N") + extension));
+        public Blob CreateBlob(Uri container, string extension) => new Blob();
     }
 }
 

@@ -29,8 +29,7 @@ namespace EPiServer.ServiceLocation
     public enum ServiceInstanceScope
     {
         Transient,
-        Singleton,
-        Scoped
+        Singleton
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -130,8 +129,7 @@ namespace EPiServer.ServiceLocation
             {
                 foreach (var configuration in type.GetCustomAttributes<ServiceConfigurationAttribute>(false))
                 {
-                    var lifetime = configuration.Lifecycle == ServiceInstanceScope.Singleton ? ServiceLifetime.Singleton
-                        : configuration.Lifecycle == ServiceInstanceScope.Scoped ? ServiceLifetime.Scoped : ServiceLifetime.Transient;
+                    var lifetime = configuration.Lifecycle == ServiceInstanceScope.Singleton ? ServiceLifetime.Singleton : ServiceLifetime.Transient;
                     services.Add(new ServiceDescriptor(configuration.ServiceType ?? type, type, lifetime));
                 }
             }

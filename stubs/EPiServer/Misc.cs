@@ -11,7 +11,6 @@ namespace EPiServer.Logging
 {
     public enum Level
     {
-        Trace,
         Debug,
         Information,
         Warning,
