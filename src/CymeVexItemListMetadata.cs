@@ -31,7 +31,8 @@ namespace Cymevex.Plugins.Optimizely
         public string GetNextPageUrl()
         {
             // Null when there is no paging object or no next link, which marks the last page.
-            return MetadataAsJson["paging"]?["next"];
+            var paging = MetadataAsJson.ContainsKey("paging") ? MetadataAsJson["paging"] : null;
+            return paging != null && paging.ContainsKey("next") ? paging["next"] : null;
         }
     }
 }

@@ -308,7 +308,7 @@ namespace Cymevex.Plugins.Optimizely
 
                 if (CheckFileExtension(relativeUrl, downloadOriginal) && !useExportLink)
                 {
-                    var renditions = itemMetadata.MetadataAsJson["renditions"] as IEnumerable<JsonValue>;
+                    var renditions = itemMetadata.MetadataAsJson.ContainsKey("renditions") ? itemMetadata.MetadataAsJson["renditions"] as IEnumerable<JsonValue> : null;
 
                     // Fallback href used when no rendition named "Original File" is found.
                     string href = relativeUrl + "/__renditions/ORIGINAL";
@@ -376,11 +376,12 @@ namespace Cymevex.Plugins.Optimizely
 
         /// <summary>
         /// Returns the first rendition whose display_name is exactly "Original File", or null if
-        /// there is none. Each value is re-parsed with System.Text.Json to read the property.
+        /// there is none or no renditions are given. Each value is re-parsed with System.Text.Json
+        /// to read the property.
         /// </summary>
         public JsonValue FindJsonObject(IEnumerable<JsonValue> jsonArray)
         {
-            return jsonArray.FirstOrDefault(jsonValue =>
+            return jsonArray?.FirstOrDefault(jsonValue =>
             {
                 using var doc = JsonDocument.Parse(jsonValue.ToString());
                 JsonElement root = doc.RootElement;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Json;
 using System.Linq;
 using System.Threading.Tasks;
 using Cymevex.Plugins.Optimizely.Events;
@@ -78,7 +79,7 @@ namespace Cymevex.Plugins.Optimizely.Tests
         }
 
         [Fact]
-        public async Task ImportsAnExportUrlWithoutServerCredentials()
+        public async Task ImportsAnExportUrlAndAnOriginalWithoutServerCredentials()
         {
             Write("photo.png", Site.Png(500), "{\"120\": \"Not read\"}");
             await using var tenant = await Site.StartTenant(_folder);
@@ -90,8 +91,12 @@ namespace Cymevex.Plugins.Optimizely.Tests
             var image = provider.GetInstance<IContentLoader>().Get<CymeVexImage>(link);
             Assert.Equal(File.ReadAllBytes(Path.Combine(_folder, "photo.png")), Bytes(provider.GetInstance<IContentLoader>(), link));
             Assert.Null(image.Description);
-            Assert.Empty(tenant.Services.GetRequiredService<TenantState>().Tokens);
             Assert.Equal(link, await synchronizer.FetchItemReference(Archive + "photo.png.info", "/fotoweb/cache/exports/photo.png?width=500", false));
+
+            // Without the item's metadata the original comes through the fallback rendition href.
+            var original = await synchronizer.FetchItemReference(Archive + "photo.png.info", null, true);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_folder, "photo.png")), Bytes(provider.GetInstance<IContentLoader>(), original));
+            Assert.Empty(tenant.Services.GetRequiredService<TenantState>().Tokens);
         }
 
         [Fact]
@@ -127,6 +132,9 @@ namespace Cymevex.Plugins.Optimizely.Tests
             var second = await synchronizer.SynchronizeItems(first.NextPageUrl, true, false);
             Assert.Equal((1, 0, 0, null), (second.CheckedItemCount, second.ChangedItemCount, second.FailedItemCount, second.NextPageUrl));
             Assert.Equal(3, provider.GetInstance<IContentLoader>().GetDescendents(new ContentReference(2)).Count());
+            // A last page may carry no paging object, or no next link in it.
+            Assert.Null(CymeVexItemListMetadata.ParseFromJson((JsonObject)JsonValue.Parse("{\"data\": []}")).GetNextPageUrl());
+            Assert.Null(CymeVexItemListMetadata.ParseFromJson((JsonObject)JsonValue.Parse("{\"paging\": {}}")).GetNextPageUrl());
 
             Assert.Equal(0, (await synchronizer.SynchronizeItems(Archive, true, false)).ChangedItemCount);
             Assert.Equal(3, (await synchronizer.SynchronizeItems(Archive, true, true)).ChangedItemCount);
