@@ -142,11 +142,16 @@ namespace Cymevex.Plugins.Optimizely
             {
                 throw new UnauthorizedAccessException(absoluteUrl + " is Unauthorized, check configuration ServerClientID and ServerClientSercret");
             }
-            // Only 404, 401 and 500 are mapped to exceptions; any other failing status falls
-            // through to JSON parsing of the body.
+            // 404, 401 and 500 have their own exceptions; any other failing status throws with
+            // its status code.
             if(response.StatusCode == HttpStatusCode.InternalServerError)
             {
                 throw new Exception(absoluteUrl + " throwed InternalServerError, check configuration");
+            }
+
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new Exception($"CymeVex Integration: Failed calling CymeVex {absoluteUrl}. Status code is: {response.StatusCode}");
             }
 
             return CymeVexItemMetadata.ParseFromJson(JsonValue.Parse(await response.Content.ReadAsStringAsync()) as JsonObject, siteSpecificCymevexSettings.PreferredDownloadWidth, siteSpecificCymevexSettings.CymeVexTenantUrl);

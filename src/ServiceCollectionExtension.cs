@@ -37,8 +37,8 @@ namespace Cymevex.Plugins.Optimizely
             logger.Log(Level.Information, "Cymevex.Plugins.Optimizely was configured with ProtectedModuleOptions");    
             
             // The temporary provider resolves ProtectedModuleOptions with the callback above
-            // applied, so RootPath can be read during registration.
-            var serviceProvider = services.BuildServiceProvider();
+            // applied, so RootPath can be read during registration; it is disposed on return.
+            using var serviceProvider = services.BuildServiceProvider();
             
             var options = serviceProvider.GetInstance<ProtectedModuleOptions>();
             var rootPath = options.RootPath;

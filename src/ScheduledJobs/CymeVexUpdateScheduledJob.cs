@@ -82,6 +82,8 @@ namespace Cymevex.Plugins.Optimizely.ScheduledJobs
             {
                 foreach(var group in _cymevexSettingsManager.CymeVexConfigs)
                 {
+                    if (_stopSignaled)
+                        break;
                     var first = group.FirstOrDefault();
                     if(first?.Settings != null)
                     {
@@ -91,8 +93,8 @@ namespace Cymevex.Plugins.Optimizely.ScheduledJobs
             }
             // Falls back to the globally registered settings when no group produced a checked
             // item, which also covers an empty or null config list and groups whose folders held
-            // no media.
-            if(_checkedItemsCount == 0)
+            // no media, unless the job was stopped.
+            if(_checkedItemsCount == 0 && !_stopSignaled)
             {
                 RunFromSettings(ServiceLocator.Current.GetInstance<ICymeVexSettings>());
             }
